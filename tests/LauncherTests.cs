@@ -12,15 +12,14 @@ public class LauncherTests : IDisposable
 {
     private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Static;
     private static readonly Type Launcher = Type.GetType("Launcher, Launcher", true);
-    private static readonly string Stubs;
     private static readonly string DriverKey;
 
     static LauncherTests() {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-        Stubs = Path.Combine(dir, "stubs");
+        string stubs = Path.Combine(dir, "stubs");
         string registry = Path.Combine(Path.GetTempPath(), "launcher-tests-registry-" + Guid.NewGuid().ToString("N"));
-        string source = Path.Combine(Stubs, "registry", "LocalMachine");
+        string source = Path.Combine(stubs, "registry", "LocalMachine");
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories)) {
             string target = Path.Combine(registry, "LocalMachine", file.Substring(source.Length + 1));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -28,8 +27,8 @@ public class LauncherTests : IDisposable
         }
         DriverKey = Path.Combine(registry, "LocalMachine", "system", "currentcontrolset", "services", "apple mobile device service");
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("PYTHONPATH", Stubs);
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PYTHONPATH", stubs);
     }
 
     public LauncherTests() {
@@ -82,8 +81,9 @@ public class LauncherTests : IDisposable
     public void DeveloperModeOffAsksThePhoneToRevealTheSwitchAndStops() {
         StartFlow("developer-mode-off");
         Assert.Null(Server);
-        Assert.Contains("Developer Mode switch is now shown", Log());
-        Assert.DoesNotContain("mount", Log());
+        string log = Log();
+        Assert.Contains("Developer Mode switch is now shown", log);
+        Assert.DoesNotContain("mount", log);
     }
 
     [Fact]
