@@ -239,12 +239,12 @@ internal static class Launcher
             msiInfo.UseShellExecute = true;
             msiInfo.Verb = "runas";
             msiInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            using (Process installer2 = Process.Start(msiInfo)) {
-                if (!installer2.WaitForExit(900000)) {
-                    try { installer2.Kill(); } catch {}
+            using (Process msiInstall = Process.Start(msiInfo)) {
+                if (!msiInstall.WaitForExit(900000)) {
+                    try { msiInstall.Kill(); } catch {}
                     throw new Exception("Apple 手机驱动安装超时。");
                 }
-                int msiExitCode = installer2.ExitCode;
+                int msiExitCode = msiInstall.ExitCode;
                 rebootRequired = (msiExitCode == 3010 || msiExitCode == 1641);
                 if (msiExitCode != 0 && !rebootRequired) throw new Exception("Apple 手机驱动安装失败，退出代码：" + msiExitCode);
             }
